@@ -30,20 +30,13 @@ namespace OrganizationService
                 while (true)
                 {
                     var context = listener.GetContext();
-                    try
+                    if (context.Request.HttpMethod == "POST")
                     {
-                        if (context.Request.HttpMethod == "POST")
-                        {
-                            var request = JsonSerializer.Deserialize<Request>(context.Request.InputStream);
-                            if (organization.Users.TryGetValue(request.UserName ?? "", out var password) && password == request.Password)
-                                JsonSerializer.Serialize(context.Response.OutputStream, Retrieve(organization, request.Query));
-                            else
-                                context.Response.StatusCode = 401;
-                        }
-                    }
-                    catch (JsonException)
-                    {
-                        context.Response.StatusCode = 400;
+                        var request = JsonSerializer.Deserialize<Request>(context.Request.InputStream);
+                        if (organization.Users.TryGetValue(request.UserName ?? "", out var password) && password == request.Password)
+                            JsonSerializer.Serialize(context.Response.OutputStream, Retrieve(organization, request.Query));
+                        else
+                            context.Response.StatusCode = 401;
                     }
                     context.Response.Close();
                 }
