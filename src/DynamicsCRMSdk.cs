@@ -86,6 +86,7 @@ namespace DynamicsCRMDatasourceDll
             // Unsubscribing drops the instance's references to this object's handlers.
             _sdk.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
             _sdk.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            _sdk.Dispose();
 
             return result;
         }
@@ -117,6 +118,7 @@ namespace DynamicsCRMDatasourceDll
 
             _sdk.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
             _sdk.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            _sdk.Dispose();
 
             return result;
         }
@@ -182,6 +184,7 @@ namespace DynamicsCRMDatasourceDll
             }
 
             _sdk.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            _sdk.Dispose();
             return result;
         }
 

@@ -15,7 +15,7 @@ namespace DynamicsCRMDatasourceDll
     /// a quoted comma-separated line. EnterCredentials must succeed before any read, because
     /// _service stays null until then.
     /// </summary>
-    class DynamicsCRMSdkInstance
+    class DynamicsCRMSdkInstance : IDisposable
     {
         public event ProgressEventHandler OnProgress;
         public event LogEventHandler OnLog;
@@ -41,6 +41,7 @@ namespace DynamicsCRMDatasourceDll
 
                 if (organizationService != null)
                 {
+                    Dispose();
                     _service = organizationService;
                     FireLog("OrganizationService initiated");
                     result = true;
@@ -53,6 +54,15 @@ namespace DynamicsCRMDatasourceDll
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Releases the service proxy and its channel.
+        /// </summary>
+        public void Dispose()
+        {
+            (_service as IDisposable)?.Dispose();
+            _service = null;
         }
 
         /// <summary>

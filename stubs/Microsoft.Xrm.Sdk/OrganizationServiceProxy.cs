@@ -9,9 +9,10 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace Microsoft.Xrm.Sdk.Client
 {
-    public class OrganizationServiceProxy : IOrganizationService
+    public class OrganizationServiceProxy : IOrganizationService, IDisposable
     {
-        private static readonly HttpClient _client = new HttpClient();
+        // Each proxy holds its own connection, as the real one holds its own channel, until Dispose.
+        private readonly HttpClient _client = new HttpClient();
         private readonly Uri _uri;
         private readonly string _userName;
         private readonly string _password;
@@ -34,6 +35,11 @@ namespace Microsoft.Xrm.Sdk.Client
             var request = new HttpRequestMessage(HttpMethod.Post, _uri) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
             var response = _client.Send(request).EnsureSuccessStatusCode();
             return JsonSerializer.Deserialize<EntityCollection>(response.Content.ReadAsStream());
+        }
+
+        public void Dispose()
+        {
+            _client.Dispose();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using OrganizationService;
 using Xunit;
@@ -48,6 +49,9 @@ namespace DynamicsCRMDatasourceDll.Tests
         {
             var sdk = Connect(SampleRecords);
             Assert.Equal("", sdk.Test());
+            // The proxy's connection is released once the call is done.
+            int port = new Uri(_listener.Prefixes.First()).Port;
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
 
             sdk.SetSettings("password=wrong");
             Assert.Equal("Test failed. Please check your credentials", sdk.Test());
