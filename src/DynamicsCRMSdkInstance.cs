@@ -214,17 +214,17 @@ namespace DynamicsCRMDatasourceDll
             // rows.
             var q = CreatePagedQueryExpression(EntityName.account, 1);
             EntityCollection results = _service.RetrieveMultiple(q);
-            int z = results.TotalRecordCount;
+            int total = results.TotalRecordCount;
 
             q = CreatePagedQueryExpression(EntityName.contact, 1);
             results = _service.RetrieveMultiple(q);
-            z += results.TotalRecordCount;
+            total += results.TotalRecordCount;
 
             q = CreatePagedQueryExpression(EntityName.lead, 1);
             results = _service.RetrieveMultiple(q);
-            z += results.TotalRecordCount;
+            total += results.TotalRecordCount;
 
-            return z;
+            return total;
         }
 
         /// <summary>
@@ -407,20 +407,20 @@ namespace DynamicsCRMDatasourceDll
         /// </summary>
         private string listToCommaText(List<string> record)
         {
-            List<string> sb = new List<string>();
+            List<string> quotedFields = new List<string>();
             foreach(var field in record)
             {
                 if(field != null)
                 {
-                    sb.Add("\"" + field.Replace("\"", "\"\"") + "\"");
+                    quotedFields.Add("\"" + field.Replace("\"", "\"\"") + "\"");
                 }
                 else
                 {
-                    sb.Add("\"\"");
+                    quotedFields.Add("\"\"");
                 }
             }
             
-            return string.Join(",", sb);
+            return string.Join(",", quotedFields);
         }
 
         private string entityAttributeAsString(Entity et, string Property)
